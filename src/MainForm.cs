@@ -80,7 +80,7 @@ internal sealed class MainForm : Form
         {
             // If the window icon cannot be taken from the executable, the default icon is kept and
             // the error is ignored.
-            string? exe = Environment.ProcessPath ?? Application.ExecutablePath;
+            string? exe = Application.ExecutablePath;
             if (!string.IsNullOrWhiteSpace(exe))
                 Icon = Icon.ExtractAssociatedIcon(exe) ?? Icon;
         }
@@ -292,7 +292,7 @@ internal sealed class MainForm : Form
 
     private static string UpdaterDirectory()
     {
-        string? exe = Environment.ProcessPath;
+        string? exe = Application.ExecutablePath;
         if (string.IsNullOrWhiteSpace(exe))
             exe = Application.ExecutablePath;
         string? dir = Path.GetDirectoryName(exe);
@@ -461,7 +461,6 @@ internal sealed class MainForm : Form
         using var dlg = new FolderBrowserDialog
         {
             Description = "Выберите корень клиента (папка, где лежит system\\)",
-            UseDescriptionForTitle = true
         };
         dlg.SelectedPath = Directory.Exists(ClientRoot) ? ClientRoot : UpdaterDirectory();
         if (dlg.ShowDialog(this) != DialogResult.OK)
@@ -766,9 +765,9 @@ internal sealed class MainForm : Form
         // .part file is created.
         using var resp = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, token);
         resp.EnsureSuccessStatusCode();
-        await using Stream input = await resp.Content.ReadAsStreamAsync(token);
+        using Stream input = await resp.Content.ReadAsStreamAsync(token);
         // FileMode.Create truncates any leftover .part file from an earlier attempt.
-        await using var output = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 131072, useAsync: true);
+        using var output = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 131072, useAsync: true);
         var buffer = new byte[131072];
         long readTotal = 0;
         int n;
@@ -784,7 +783,7 @@ internal sealed class MainForm : Form
 
     private static async Task<string> Sha256FileAsync(string path, CancellationToken token)
     {
-        await using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 131072, useAsync: true);
+        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 131072, useAsync: true);
         byte[] hash = await SHA256.HashDataAsync(stream, token);
         // Lowercase hex, 64 characters.
         return Convert.ToHexString(hash).ToLowerInvariant();
