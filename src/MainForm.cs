@@ -8,8 +8,10 @@ namespace Quaravio.Updater;
 
 internal sealed class MainForm : Form
 {
-    private const string ManifestUrl = "https://pelreno.example/downloads/client/manifest.json";
-    private const string FilesBaseUrl = "https://pelreno.example/downloads/client/files/";
+    // PELRENO_URL, when set, replaces the update server's origin, so a local server can stand in.
+    private static string Origin => Environment.GetEnvironmentVariable("PELRENO_URL") ?? "https://pelreno.example";
+    private static string ManifestUrl => Origin + "/downloads/client/manifest.json";
+    private static string FilesBaseUrl => Origin + "/downloads/client/files/";
     private const string SiteUrl = "https://pelreno.example";
     private const string UpdaterVersion = "1.2.1";
 

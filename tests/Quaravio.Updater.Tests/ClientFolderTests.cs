@@ -15,7 +15,7 @@ public sealed class ClientFolderTests
         string updater = Path.Combine(tree, "a", "b", "c", "updater");
         string config = Path.Combine(updater, "pelreno-updater.path");
         Directory.CreateDirectory(updater);
-        string built = Path.GetDirectoryName(typeof(MainForm).Assembly.Location)!;
+        string built = Ui.BuildDir;
         foreach (string file in Directory.GetFiles(built, "*.dll").Concat(Directory.GetFiles(built, "Quaravio.Updater.exe*")))
             File.Copy(file, Path.Combine(updater, Path.GetFileName(file)));
 
@@ -45,30 +45,23 @@ public sealed class ClientFolderTests
         string chosen = Ui.TempDir();
         string client = Ui.MakeClient(Path.Combine(chosen, "LineageII"));
         string empty = Ui.TempDir();
-        try
+        Ui.Run(form =>
         {
-            Ui.Run(form =>
-            {
-                // The dialog opens on the current folder, so setting it stands for the user's pick.
-                form.Call("SetClientRoot", empty, false);
-                Ui.AcceptNextDialog(form);
-                form.Press("_btnBrowse");
-                Assert.Equal("Клиент не найден — нажмите «Выбрать»", form.Get<Label>("_clientStatus").Text);
-                Assert.False(File.Exists(Ui.HostConfigPath));
+            // The dialog opens on the current folder, so setting it stands for the user's pick.
+            form.Call("SetClientRoot", empty, false);
+            Ui.AcceptNextDialog(form);
+            form.Press("_btnBrowse");
+            Assert.Equal("Клиент не найден — нажмите «Выбрать»", form.Get<Label>("_clientStatus").Text);
+            Assert.False(File.Exists(Ui.HostConfigPath));
 
-                // A folder that only holds a client in LineageII is replaced by that subfolder.
-                form.Call("SetClientRoot", chosen, false);
-                Ui.AcceptNextDialog(form);
-                form.Press("_btnBrowse");
-                Assert.Equal(client, form.Get<string>("_clientRoot"));
-                Assert.Equal("Клиент найден", form.Get<Label>("_clientStatus").Text);
-                Assert.Contains("Клиент найден.", form.Log());
-                Assert.Equal(client, File.ReadAllText(Ui.HostConfigPath).Trim());
-            });
-        }
-        finally
-        {
-            File.Delete(Ui.HostConfigPath);
-        }
+            // A folder that only holds a client in LineageII is replaced by that subfolder.
+            form.Call("SetClientRoot", chosen, false);
+            Ui.AcceptNextDialog(form);
+            form.Press("_btnBrowse");
+            Assert.Equal(client, form.Get<string>("_clientRoot"));
+            Assert.Equal("Клиент найден", form.Get<Label>("_clientStatus").Text);
+            Assert.Contains("Клиент найден.", form.Log());
+            Assert.Equal(client, File.ReadAllText(Ui.HostConfigPath).Trim());
+        });
     }
 }

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 
@@ -11,6 +12,17 @@ namespace Quaravio.Updater.Tests;
 /// </summary>
 internal static class Ui
 {
+    /// <summary>
+    /// The test's build output, which holds the built updater and stand-ins (xunit runs a shadow
+    /// copy of the test assembly alone).
+    /// </summary>
+    public static string BuildDir => AppDomain.CurrentDomain.BaseDirectory;
+
+    /// <summary>
+    /// In-process, the "updater's folder" is the test host's, where a found client gets saved.
+    /// </summary>
+    public static string HostConfigPath => Path.Combine(Path.GetDirectoryName(Application.ExecutablePath)!, "pelreno-updater.path");
+
     public static void Run(Action<MainForm> step) => Run(form => { step(form); return Task.CompletedTask; });
 
     /// <summary>
@@ -20,26 +32,50 @@ internal static class Ui
     public static void Run(Func<MainForm, Task> step)
     {
         Exception? error = null;
-        var thread = new Thread(() =>
+        var closed = new ManualResetEventSlim();
+        UiThread.Add(() =>
         {
-            Application.EnableVisualStyles();
-            var form = new MainForm();
-            var timer = new System.Windows.Forms.Timer { Interval = 500 };
-            timer.Tick += async (_, _) =>
+            try
             {
-                timer.Stop();
-                try { await step(form); }
-                catch (Exception e) { error = e; }
-                form.Close();
-            };
-            form.Shown += (_, _) => timer.Start();
-            Application.Run(form);
+                Application.EnableVisualStyles();
+                var form = new MainForm();
+                var timer = new System.Windows.Forms.Timer { Interval = 500 };
+                timer.Tick += async (_, _) =>
+                {
+                    timer.Stop();
+                    try { await step(form); }
+                    catch (Exception e) { error = e; }
+                    form.Close();
+                };
+                form.Shown += (_, _) => timer.Start();
+                Application.Run(form);
+            }
+            finally { closed.Set(); }
         });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        Assert.True(thread.Join(TimeSpan.FromMinutes(2)), "the window did not close");
+        Assert.True(closed.Wait(TimeSpan.FromMinutes(2)), "the window did not close");
+        File.Delete(HostConfigPath);
         if (error is not null)
             ExceptionDispatchInfo.Capture(error).Throw();
+    }
+
+    /// <summary>
+    /// One STA thread runs every window in turn: Mono's WindowsFormsSynchronizationContext posts
+    /// awaits to the thread that made the first control, so a window on a later thread never
+    /// resumes them.
+    /// </summary>
+    private static readonly BlockingCollection<Action> UiThread = StartUiThread();
+
+    private static BlockingCollection<Action> StartUiThread()
+    {
+        var jobs = new BlockingCollection<Action>();
+        var thread = new Thread(() =>
+        {
+            foreach (Action job in jobs.GetConsumingEnumerable())
+                job();
+        }) { IsBackground = true };
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return jobs;
     }
 
     /// <summary>
@@ -52,7 +88,7 @@ internal static class Ui
         var timer = new System.Windows.Forms.Timer { Interval = 300 };
         timer.Tick += (_, _) =>
         {
-            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != owner && f.AcceptButton is not null);
+            Form? dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != owner && f.Visible && f.AcceptButton is not null);
             if (dialog is null)
                 return;
             timer.Stop();
@@ -74,9 +110,16 @@ internal static class Ui
     /// <summary>A client folder: system\L2.exe is what makes a folder one.</summary>
     public static string MakeClient(string root)
     {
-        Directory.CreateDirectory(Path.Combine(root, "system"));
-        File.WriteAllText(Path.Combine(root, "system", "L2.exe"), "");
+        Write(root, Path.Combine("system", "L2.exe"), "");
         return root;
+    }
+
+    public static string Write(string root, string relative, string text)
+    {
+        string path = Path.Combine(root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        return path;
     }
 
     public static string TempDir()
@@ -85,9 +128,4 @@ internal static class Ui
         Directory.CreateDirectory(dir);
         return dir;
     }
-
-    /// <summary>
-    /// In-process, the "updater's folder" is the test host's, where a found client gets saved.
-    /// </summary>
-    public static string HostConfigPath => Path.Combine(Path.GetDirectoryName(Application.ExecutablePath)!, "pelreno-updater.path");
 }
