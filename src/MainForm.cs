@@ -93,7 +93,7 @@ internal sealed class MainForm : Form
 
         string root = ResolveClientRoot();
         SetClientRoot(root, announce: false);
-        AppendLog("Updater 1.2.1");
+        AppendLog($"Updater {UpdaterVersion}");
 
         // Waits briefly after the form is shown so it can paint before the automatic check starts.
         // The check starts only when a client folder was found.
@@ -153,7 +153,7 @@ internal sealed class MainForm : Form
         _tagline.Location = new Point(64, 56);
         StyleLabel(_tagline);
 
-        _versionLbl.Text = "v1.2.1";
+        _versionLbl.Text = "v" + UpdaterVersion;
         _versionLbl.Font = Theme.Ui(8.5f);
         _versionLbl.ForeColor = Theme.Muted;
         _versionLbl.Anchor = AnchorStyles.Top | AnchorStyles.Right;
