@@ -572,10 +572,10 @@ internal sealed class MainForm : Form
             var toDownload = new List<ManifestFileDto>();
             long totalBytes = 0;
 
-            for (int fi = 0; fi < manifest.Files.Count; fi++)
+            for (int i = 0; i < manifest.Files.Count; i++)
             {
                 token.ThrowIfCancellationRequested();
-                ManifestFileDto f = manifest.Files[fi];
+                ManifestFileDto f = manifest.Files[i];
                 string fullPath = ResolveClientFile(ClientRoot, f.Path);
 
                 bool needs = true;
@@ -585,8 +585,7 @@ internal sealed class MainForm : Form
                 // full download.
                 if (File.Exists(fullPath))
                 {
-                    var fi2 = new FileInfo(fullPath);
-                    if (fi2.Length == f.Size)
+                    if (new FileInfo(fullPath).Length == f.Size)
                     {
                         string hash = await Sha256FileAsync(fullPath, token);
                         // Sha256FileAsync returns lowercase hex. The comparison ignores case, so
@@ -601,11 +600,11 @@ internal sealed class MainForm : Form
                     totalBytes += f.Size;
                 }
 
-                _progress.Value = (fi + 1.0) / manifest.Files.Count;
+                _progress.Value = (i + 1.0) / manifest.Files.Count;
                 // The status text is refreshed only on every 40th file, starting with the first,
                 // to limit UI updates. The progress bar is still updated for every file.
-                if (fi % 40 == 0)
-                    SetStatus($"Проверка · {manifest.Version}", $"{fi + 1} / {manifest.Files.Count}");
+                if (i % 40 == 0)
+                    SetStatus($"Проверка · {manifest.Version}", $"{i + 1} / {manifest.Files.Count}");
             }
 
             if (toDownload.Count == 0)
