@@ -125,7 +125,7 @@ internal sealed class MainForm : Form
             using var brush = new System.Drawing.Drawing2D.LinearGradientBrush(r, Theme.Accent, Theme.Accent2, 135f);
             e.Graphics.FillPath(brush, path);
             using var font = Theme.Ui(12f, FontStyle.Bold);
-            System.Windows.Forms.TextRenderer.DrawText(e.Graphics, "24", font, r, Color.White,
+            TextRenderer.DrawText(e.Graphics, "24", font, r, Color.White,
                 TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
         };
 
@@ -294,10 +294,7 @@ internal sealed class MainForm : Form
 
     private static string UpdaterDirectory()
     {
-        string? exe = Application.ExecutablePath;
-        if (string.IsNullOrWhiteSpace(exe))
-            exe = Application.ExecutablePath;
-        string? dir = Path.GetDirectoryName(exe);
+        string? dir = Path.GetDirectoryName(Application.ExecutablePath);
         if (!string.IsNullOrWhiteSpace(dir))
             return dir.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
         return AppContext.BaseDirectory.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
