@@ -13,6 +13,7 @@ namespace Quaravio.Updater.Stubs;
 internal static class Program
 {
     private const string Base = "/downloads/client/";
+    private const string FilesBase = Base + "files/";
 
     private static void Main(string[] args)
     {
@@ -40,7 +41,8 @@ internal static class Program
     {
         HttpListenerResponse response = context.Response;
         string path = context.Request.Url!.AbsolutePath;
-        string file = path.StartsWith(Base + "files/") ? Uri.UnescapeDataString(path.Substring(Base.Length + 6)) : "";
+        string file = path.StartsWith(FilesBase) ? Uri.UnescapeDataString(path.Substring(FilesBase.Length)) : "";
+        string full = Path.Combine(root, file);
         try
         {
             if (path == Base + "manifest.json")
@@ -49,9 +51,9 @@ internal static class Program
                 response.ContentLength64 = manifest.Length;
                 response.OutputStream.Write(manifest, 0, manifest.Length);
             }
-            else if (published.Contains(file) && File.Exists(Path.Combine(root, file)))
+            else if (published.Contains(file) && File.Exists(full))
             {
-                using var input = File.OpenRead(Path.Combine(root, file));
+                using var input = File.OpenRead(full);
                 response.ContentLength64 = input.Length;
                 input.CopyTo(response.OutputStream);
             }
